@@ -152,7 +152,7 @@ namespace ScannerDemo
             try
             {
                 int bufSlaveCount = 1;
-                int sizeofSalveInfo = Marshal.SizeOf(typeof(SlaveInfo));
+                int sizeofSlaveInfo = Marshal.SizeOf(typeof(SlaveInfo));
                 int sizeofControllerInfo = Marshal.SizeOf(typeof(ControllerInfo));
 
                 //分配控制器信息的内存
@@ -167,7 +167,7 @@ namespace ScannerDemo
                     // 32 * 4 = 128 slave records; with two 4-byte ints per record the buffer is
                     // 128 * 8 = 1024 bytes.
                     maxSlaveCount = 32 * 4;
-                    pSlaveInfo = Marshal.AllocHGlobal(sizeofSalveInfo * maxSlaveCount);
+                    pSlaveInfo = Marshal.AllocHGlobal(sizeofSlaveInfo * maxSlaveCount);
                 }
 
                 // The native call fills at most MaxControllerCount controllers and maxSlaveCount
@@ -208,7 +208,7 @@ namespace ScannerDemo
                 for (int i = 0; i < slaveCount; i++)
                 {
                     slaveInfos[i] = (SlaveInfo)Marshal.PtrToStructure(curPointer, typeof(SlaveInfo));
-                    curPointer += sizeofSalveInfo;
+                    curPointer += sizeofSlaveInfo;
                 }
 
                 foreach (var controllerInfo in controllerInfos)
