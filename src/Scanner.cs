@@ -74,7 +74,7 @@ namespace ScannerDemo
     public enum ScanResult
     {
         /// <summary>
-        /// Unknown is not used by the code shown here.
+        /// Unknown is not used by this program.
         /// </summary>
         Unknown = -1,
 
